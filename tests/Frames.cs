@@ -11,12 +11,14 @@ public static class Frames
         }
     }
 
-    // Steps until the condition holds; false when it never does.
+    // Steps until the condition holds; false when it never does. Frames take a little real time, so
+    // background requests get to run.
     public static bool Until(Func<bool> condition, int maxFrames = 2000, float deltaTime = 0.1f)
     {
         for (int i = 0; i < maxFrames && !condition(); i++)
         {
             Engine.Step(deltaTime);
+            System.Threading.Thread.Sleep(1);
         }
         return condition();
     }
