@@ -32,6 +32,7 @@ public static class TestEnv
         }
         Directory.CreateDirectory(Cache);
         AssetFileManager.InitPathInfo();
+        GameData.ClearManagers();
         new GameObject("main").AddComponent<GameMain>().enabled = false;
     }
 

@@ -172,9 +172,14 @@ namespace LuaInterface
             return lua.Error("field or property " + key + " does not exist");
         }
 
+        // Straight to Lua's C API: this also runs while a state is closed by its finalizer, when
+        // Lua.FromIntPtr no longer finds the state's object.
+        [DllImport("lua54", CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr lua_touserdata(IntPtr L, int index);
+
         private static int Collect(IntPtr L)
         {
-            objects.Remove(Marshal.ReadInt32(Lua.FromIntPtr(L).ToUserData(1)));
+            objects.Remove(Marshal.ReadInt32(lua_touserdata(L, 1)));
             return 0;
         }
 

@@ -76,7 +76,7 @@ namespace UnityEngine
             return Load(path, null);
         }
 
-        // Files under dataPath/Resources/, found by path without extension.
+        // Files under dataPath/Resources/, found by path without extension; the first of the asked type.
         public static Object Load(string path, Type systemTypeInstance)
         {
             string file = Path.Combine(Application.dataPath, "Resources", path);
@@ -85,11 +85,17 @@ namespace UnityEngine
             {
                 return null;
             }
-            foreach (string candidate in Directory.GetFiles(dir, Path.GetFileName(file) + ".*"))
+            string[] candidates = Directory.GetFiles(dir, Path.GetFileName(file) + ".*");
+            Array.Sort(candidates, StringComparer.Ordinal);
+            foreach (string candidate in candidates)
             {
                 if (Path.GetFileNameWithoutExtension(candidate) == Path.GetFileName(file))
                 {
-                    return MakeAsset(Path.GetFileName(file), Path.GetExtension(candidate), File.ReadAllBytes(candidate), systemTypeInstance);
+                    Object asset = MakeAsset(Path.GetFileName(file), Path.GetExtension(candidate), File.ReadAllBytes(candidate), systemTypeInstance);
+                    if (!ReferenceEquals(asset, null))
+                    {
+                        return asset;
+                    }
                 }
             }
             return null;
@@ -115,6 +121,10 @@ namespace UnityEngine
             switch (extension.ToLowerInvariant())
             {
                 case ".prefab":
+                    if (type != null && !type.IsAssignableFrom(typeof(GameObject)) && !typeof(Component).IsAssignableFrom(type))
+                    {
+                        return null;
+                    }
                     GameObject obj = new GameObject(name);
                     if (type != null && typeof(Component).IsAssignableFrom(type))
                     {
