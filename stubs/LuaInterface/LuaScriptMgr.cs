@@ -179,7 +179,12 @@ namespace LuaInterface
 
         private static int Collect(IntPtr L)
         {
-            objects.Remove(Marshal.ReadInt32(lua_touserdata(L, 1)));
+            // The class table shares the metatable: it is not a userdata.
+            IntPtr block = lua_touserdata(L, 1);
+            if (block != IntPtr.Zero)
+            {
+                objects.Remove(Marshal.ReadInt32(block));
+            }
             return 0;
         }
 

@@ -62,7 +62,7 @@ namespace UnityEngine
 
         public override string ToString()
         {
-            return name;
+            return name + " (" + GetType().FullName + ")";
         }
     }
 
