@@ -47,11 +47,12 @@ public static class TestEnv
         return dir;
     }
 
-    public static bool Run(IEnumerator routine, int maxFrames = 2000)
+    // Short frames, and enough of them for the first web request of a run (about 2 s here).
+    public static bool Run(IEnumerator routine)
     {
         bool done = false;
         GameMain.Instance.StartCoroutine(Wrap(routine, () => done = true));
-        return Frames.Until(() => done, maxFrames);
+        return Frames.Until(() => done, 20000, 0.01f);
     }
 
     private static IEnumerator Wrap(IEnumerator routine, Action done)

@@ -154,4 +154,18 @@ public class UpdateTests : IDisposable
         TestEnv.Run(AssetFileManager.LoadVersions());
         Assert.Equal(SimpleMD5.md5(raw), AssetFileManager.versionsTable["UI/remote.unz"]);
     }
+
+    [Fact]
+    public void GameMainRunsTheUpdateRoundBeforeMainLua()
+    {
+        string output = Capture.Console(() =>
+        {
+            new GameObject("GameMain").AddComponent<GameMain>();
+            Assert.True(Frames.Until(() => File.Exists(TestEnv.Cache + "/UI/fresh.unz") && AssetBundleUpdator.getPendingChanges() == 0 && AssetBundleUpdator.updateStatus == 1, 3000));
+            Frames.Step(2, 0.1f);
+        });
+        Assert.Contains("update over", output);
+        Assert.Contains("Log: v2", output);
+        Assert.DoesNotContain("Log: v1", output);
+    }
 }

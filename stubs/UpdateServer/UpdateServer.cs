@@ -52,16 +52,21 @@ public class UpdateServer
             {
                 return;
             }
-            try
-            {
-                Answer(context);
-            }
-            catch (Exception e)
-            {
-                Console.WriteLine("update server: " + e.Message);
-                context.Response.StatusCode = 500;
-            }
+            Task.Run(() => Handle(context));
+        }
+    }
+
+    private void Handle(HttpListenerContext context)
+    {
+        try
+        {
+            Answer(context);
             context.Response.Close();
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine("update server: " + e.Message);
+            context.Response.Abort();
         }
     }
 
