@@ -1,7 +1,6 @@
 // Stand-in for ulua's LuaFunction: a Lua function kept in the registry, called from C#.
 using System;
 using KeraLua;
-using UnityEngine;
 
 namespace LuaInterface
 {
@@ -25,19 +24,7 @@ namespace LuaInterface
             {
                 LuaScriptMgr.PushVarObject(lua.Handle, arg);
             }
-            if (lua.PCall(args.Length, -1, 0) != LuaStatus.OK)
-            {
-                Debug.LogError(lua.ToString(-1));
-                lua.SetTop(top);
-                return null;
-            }
-            object[] results = new object[lua.GetTop() - top];
-            for (int i = 0; i < results.Length; i++)
-            {
-                results[i] = LuaScriptMgr.GetVarObject(lua.Handle, top + 1 + i);
-            }
-            lua.SetTop(top);
-            return results;
+            return LuaScriptMgr.Call(lua, top, args.Length);
         }
     }
 }

@@ -41,7 +41,19 @@ namespace LuaInterface
         public object[] DoFile(string fileName)
         {
             int top = lua.GetTop();
-            if (lua.LoadFile(fileName) != LuaStatus.OK || lua.PCall(0, -1, 0) != LuaStatus.OK)
+            if (lua.LoadFile(fileName) != LuaStatus.OK)
+            {
+                Debug.LogError(lua.ToString(-1));
+                lua.SetTop(top);
+                return null;
+            }
+            return Call(lua, top, 0);
+        }
+
+        // Calls the function above the arguments at top; its results, or null after logging a Lua error.
+        internal static object[] Call(Lua lua, int top, int argCount)
+        {
+            if (lua.PCall(argCount, -1, 0) != LuaStatus.OK)
             {
                 Debug.LogError(lua.ToString(-1));
                 lua.SetTop(top);
@@ -50,7 +62,7 @@ namespace LuaInterface
             object[] results = new object[lua.GetTop() - top];
             for (int i = 0; i < results.Length; i++)
             {
-                results[i] = GetVarObject(L, top + 1 + i);
+                results[i] = GetVarObject(lua.Handle, top + 1 + i);
             }
             lua.SetTop(top);
             return results;
