@@ -211,15 +211,20 @@ namespace UnityEngine
             Object asset;
             if (!loaded.TryGetValue(key, out asset))
             {
-                MemoryStream data = new MemoryStream();
-                using (Stream input = entry.Open())
-                {
-                    input.CopyTo(data);
-                }
-                asset = Resources.MakeAsset(name, Path.GetExtension(entry.Name), data.ToArray(), type);
+                asset = Resources.MakeAsset(name, Path.GetExtension(entry.Name), ReadEntry(entry), type);
                 loaded[key] = asset;
             }
             return asset;
+        }
+
+        internal static byte[] ReadEntry(ZipArchiveEntry entry)
+        {
+            MemoryStream data = new MemoryStream();
+            using (Stream input = entry.Open())
+            {
+                input.CopyTo(data);
+            }
+            return data.ToArray();
         }
 
         // With true, the objects loaded from the bundle are destroyed too.

@@ -222,8 +222,8 @@ namespace UnityEngine
                 {
                     coroutine.waitUntil = Time.time + ((WaitForSeconds)wait).seconds;
                 }
-                bool waitsForFrame = wait == null || wait is ValueType || wait is WaitForSeconds;
-                if (waitsForFrame || !Ready(coroutine))
+                // null and numbers are not ready in the frame they were yielded in.
+                if (wait is WaitForSeconds || !Ready(coroutine))
                 {
                     return;
                 }

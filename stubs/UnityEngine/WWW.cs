@@ -62,12 +62,7 @@ namespace UnityEngine
                         {
                             throw new FileNotFoundException("no entry " + path);
                         }
-                        MemoryStream data = new MemoryStream();
-                        using (Stream input = entry.Open())
-                        {
-                            input.CopyTo(data);
-                        }
-                        bytes = data.ToArray();
+                        bytes = AssetBundle.ReadEntry(entry);
                     }
                 }
                 else if (url.StartsWith("file://"))
