@@ -42,12 +42,17 @@ public class LuaTests
             ResourceManager.log = ResourceManager.log
             local _, newErr = pcall(ResourceManager.New, 1)
             local _, loadErr = pcall(ResourceManager.Load, 'x')
+            local _, saveErr = pcall(ResourceManager.SaveFileToCachePath, 'str.bin', 'abc')
+            local _, removeErr = pcall(ResourceManager.RemoveFileFromCachePath, 'no{dir}/x.txt')
+            local broken = {('PIPLZ'):byte(1, -1)}
+            for i = 6, 30 do broken[i] = 255 end
+            ResourceManager.SaveFileToCachePath('broken.dat', broken)
             return saved, removed, str(ResourceManager.ReadFileFromApp('cfg.txt')), str(rm:FindResource('cfg.txt')),
                 ResourceManager.DealFileName('UI/My Panel.prefab'), ResourceManager.Load('UI/panel.prefab', false),
                 ResourceManager.Load('UI/panel2.prefab', ResourceManager.GetClassType(), false),
                 ResourceManager.LoadGO('UI/panel.prefab', true, false), str(ResourceManager.LoadLuaFileContent('main.lua')),
                 ResourceManager.loadTexture2DFromFile('" + TestEnv.Root + @"/t.png'), ResourceManager.log, ResourceManager.New(),
-                newErr, loadErr");
+                newErr, loadErr, saveErr, removeErr, rm:FindResource('broken.dat') == nil");
         Assert.Equal("saved", r[0]);
         Assert.Equal(true, r[1]);
         Assert.Equal("app cfg", r[2]);
@@ -62,6 +67,9 @@ public class LuaTests
         Assert.IsType<ResourceManager>(r[11]);
         Assert.Contains("invalid arguments to method: ResourceManager.New", (string)r[12]);
         Assert.Contains("invalid arguments to method: ResourceManager.Load", (string)r[13]);
+        Assert.Contains("invalid arguments to method", (string)r[14]);
+        Assert.Contains("no{dir}/x.txt", (string)r[15]);
+        Assert.Equal(true, r[16]);
 
         Assert.NotNull(AssetBundleManager.GetLoadedAssetBundle("Pub/keep"));
         Run("ResourceManager.ClearCache()");
@@ -80,7 +88,8 @@ public class LuaTests
             sp.onFinished = function() print('arrived', SpringPosition.current.target.y, SpringPosition.current == sp) end
             local _, newErr = pcall(SpringPosition.New)
             local _, fieldErr = pcall(function() return SpringPosition.target end)
-            return go, same, sp.strength, sp.target.y, sp.ignoreTimeScale, sp.onFinished ~= nil, newErr, fieldErr");
+            local _, beginErr = pcall(SpringPosition.Begin, nil, {x = 0, y = 0, z = 0}, 1)
+            return go, same, sp.strength, sp.target.y, sp.ignoreTimeScale, sp.onFinished ~= nil, newErr, fieldErr, beginErr");
         GameObject go = (GameObject)r[0];
         Assert.Equal(true, r[1]);
         Assert.Equal(6.0, r[2]);
@@ -89,6 +98,7 @@ public class LuaTests
         Assert.Equal(true, r[5]);
         Assert.Contains("SpringPosition class does not have a constructor function", (string)r[6]);
         Assert.Contains("unknown member name target", (string)r[7]);
+        Assert.Contains("NullReferenceException", (string)r[8]);
 
         Time.timeScale = 0f;
         string output = Capture.Console(() => Assert.True(Frames.Until(() => go.transform.localPosition.y == 10f, 200)));

@@ -1,5 +1,5 @@
-// Stand-in for ulua's LuaDLL and its types (LuaCSFunction, MonoPInvokeCallbackAttribute, LuaTypes),
-// over KeraLua's Lua 5.4.
+// Stand-in for ulua's LuaDLL and its types (LuaCSFunction, MonoPInvokeCallbackAttribute, LuaTypes,
+// LuaException), over KeraLua's Lua 5.4.
 using System;
 using KeraLua;
 
@@ -42,10 +42,19 @@ namespace LuaInterface
             return (LuaTypes)(int)Lua.FromIntPtr(L).Type(index);
         }
 
-        // Raises a Lua error; it does not return.
+        // Raises a Lua error; it does not return. It throws: LuaScriptMgr's trampoline raises it in
+        // Lua, since a Lua error must not long-jump over managed frames.
         public static int luaL_error(IntPtr L, string message)
         {
-            return Lua.FromIntPtr(L).Error(message);
+            throw new LuaException(message);
+        }
+    }
+
+    // A Lua error raised from C#, its message as it reaches Lua.
+    internal class LuaException : Exception
+    {
+        public LuaException(string message) : base(message)
+        {
         }
     }
 }

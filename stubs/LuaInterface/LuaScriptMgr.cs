@@ -24,11 +24,28 @@ namespace LuaInterface
         // Delegates handed to native code stay referenced here.
         private static List<KeraLua.LuaFunction> keep = new List<KeraLua.LuaFunction>();
         private Lua lua;
+        // Given a C# function made by Wrap, gives the Lua function that Lua calls instead: it raises
+        // an error where Wrap reports one, so no Lua error crosses a managed frame.
+        private const string Trampoline = @"
+            local f = ...
+            local error = error
+            local function check(ok, ...)
+                if ok then
+                    return ...
+                end
+                error((...), 0)
+            end
+            return function(...)
+                return check(f(...))
+            end";
 
         public LuaScriptMgr()
         {
             lua = new Lua(true);
-            lua.Register("print", Keep(Print));
+            lua.LoadString(Trampoline);
+            lua.SetField((int)LuaRegistry.Index, "ulua.trampoline");
+            PushFunction(lua, Keep(Wrap(Print)));
+            lua.SetGlobal("print");
             NewMetaTable(lua, typeof(object), new LuaMethod[0]);
         }
 
@@ -86,7 +103,7 @@ namespace LuaInterface
                 if (!method.name.StartsWith("__"))
                 {
                     info.methods[method.name] = Keep(Wrap(method.func));
-                    lua.PushCFunction(info.methods[method.name]);
+                    PushFunction(lua, info.methods[method.name]);
                     lua.SetField(-2, method.name);
                 }
             }
@@ -100,19 +117,20 @@ namespace LuaInterface
             lua.NewMetaTable("ulua." + t.FullName);
             lua.PushBoolean(true);
             lua.SetField(-2, "__ulua");
-            lua.PushCFunction(Keep(L => Index(L, t)));
+            PushFunction(lua, Keep(Wrap(L => Index(L, t))));
             lua.SetField(-2, "__index");
-            lua.PushCFunction(Keep(L => NewIndex(L, t)));
+            PushFunction(lua, Keep(Wrap(L => NewIndex(L, t))));
             lua.SetField(-2, "__newindex");
+            // Collect raises nothing, and runs while a state closes: it goes without Wrap.
             lua.PushCFunction(Keep(Collect));
             lua.SetField(-2, "__gc");
-            lua.PushCFunction(Keep(ToString));
+            PushFunction(lua, Keep(Wrap(ToString)));
             lua.SetField(-2, "__tostring");
             foreach (LuaMethod method in regs)
             {
                 if (method.name.StartsWith("__"))
                 {
-                    lua.PushCFunction(Keep(Wrap(method.func)));
+                    PushFunction(lua, Keep(Wrap(method.func)));
                     lua.SetField(-2, method.name);
                 }
             }
@@ -124,22 +142,41 @@ namespace LuaInterface
             return func;
         }
 
-        // A C# exception becomes a Lua error instead of crossing the native frames.
+        // The function's results follow true; a C# exception, luaL_error's among them, gives false and
+        // its message instead, which the trampoline raises.
         private static KeraLua.LuaFunction Wrap(LuaCSFunction func)
         {
             return L =>
             {
+                Lua lua = Lua.FromIntPtr(L);
                 string error;
                 try
                 {
-                    return func(L);
+                    int count = func(L);
+                    lua.PushBoolean(true);
+                    lua.Insert(-count - 1);
+                    return count + 1;
+                }
+                catch (LuaException e)
+                {
+                    error = e.Message;
                 }
                 catch (Exception e)
                 {
                     error = e.GetType().Name + ": " + e.Message;
                 }
-                return LuaDLL.luaL_error(L, error);
+                lua.PushBoolean(false);
+                lua.PushString(error);
+                return 2;
             };
+        }
+
+        // Pushes a function made by Wrap behind the trampoline.
+        private static void PushFunction(Lua lua, KeraLua.LuaFunction func)
+        {
+            lua.GetField((int)LuaRegistry.Index, "ulua.trampoline");
+            lua.PushCFunction(func);
+            lua.Call(1, 1);
         }
 
         private static int Index(IntPtr L, Type t)
@@ -152,11 +189,11 @@ namespace LuaInterface
             {
                 if (info.fields.TryGetValue(key, out field))
                 {
-                    return Wrap(field.getter)(L);
+                    return field.getter(L);
                 }
                 if (info.methods.TryGetValue(key, out method))
                 {
-                    lua.PushCFunction(method);
+                    PushFunction(lua, method);
                     return 1;
                 }
             }
@@ -173,7 +210,7 @@ namespace LuaInterface
             {
                 if (info.fields.TryGetValue(key, out field) && field.setter != null)
                 {
-                    return Wrap(field.setter)(L);
+                    return field.setter(L);
                 }
             }
             if (lua.Type(1) == LuaType.Table)
@@ -181,7 +218,7 @@ namespace LuaInterface
                 lua.RawSet(1);
                 return 0;
             }
-            return lua.Error("field or property " + key + " does not exist");
+            return LuaDLL.luaL_error(L, "field or property " + key + " does not exist");
         }
 
         // Straight to Lua's C API: this also runs while a state is closed by its finalizer, when
@@ -435,9 +472,18 @@ namespace LuaInterface
             return new Vector3(xyz[0], xyz[1], xyz[2]);
         }
 
+        // nil is null; anything but a table is an error.
         public static T[] GetArrayNumber<T>(IntPtr L, int index)
         {
             Lua lua = Lua.FromIntPtr(L);
+            if (lua.Type(index) == LuaType.Nil)
+            {
+                return null;
+            }
+            if (lua.Type(index) != LuaType.Table)
+            {
+                LuaDLL.luaL_error(L, "invalid arguments to method");
+            }
             T[] array = new T[lua.RawLen(index)];
             for (int i = 0; i < array.Length; i++)
             {
