@@ -40,8 +40,14 @@ namespace UnityEngine
             Play(StringToHash(stateName), layer, normalizedTime);
         }
 
+        // Without a controller the engine only warns and plays nothing.
         public void Play(int stateNameHash, int layer, float normalizedTime)
         {
+            if (runtimeAnimatorController == null)
+            {
+                Debug.LogWarning("Animator is not playing an AnimatorController");
+                return;
+            }
             foreach (AnimationClip state in runtimeAnimatorController.animationClips)
             {
                 if (StringToHash(state.name) == stateNameHash)

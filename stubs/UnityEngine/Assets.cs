@@ -159,7 +159,7 @@ namespace UnityEngine
 
     public class AssetBundle : Object
     {
-        private Dictionary<string, ZipArchiveEntry> entries = new Dictionary<string, ZipArchiveEntry>();
+        private Dictionary<string, List<ZipArchiveEntry>> entries = new Dictionary<string, List<ZipArchiveEntry>>();
         private Dictionary<string, Object> loaded = new Dictionary<string, Object>();
         private bool unloaded;
 
@@ -171,7 +171,12 @@ namespace UnityEngine
                 AssetBundle bundle = new AssetBundle();
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
-                    bundle.entries[Path.GetFileNameWithoutExtension(entry.Name)] = entry;
+                    string name = Path.GetFileNameWithoutExtension(entry.Name);
+                    if (!bundle.entries.ContainsKey(name))
+                    {
+                        bundle.entries[name] = new List<ZipArchiveEntry>();
+                    }
+                    bundle.entries[name].Add(entry);
                 }
                 return bundle;
             }
@@ -199,11 +204,12 @@ namespace UnityEngine
             return LoadAsset(name, null);
         }
 
-        // Each asset is made once per bundle and type; an unloaded bundle gives nothing.
+        // The first entry of the name whose kind fits the type, made once per bundle and type; an
+        // unloaded bundle gives nothing.
         public Object LoadAsset(string name, Type type)
         {
-            ZipArchiveEntry entry;
-            if (unloaded || !entries.TryGetValue(name, out entry))
+            List<ZipArchiveEntry> named;
+            if (unloaded || !entries.TryGetValue(name, out named))
             {
                 return null;
             }
@@ -211,7 +217,14 @@ namespace UnityEngine
             Object asset;
             if (!loaded.TryGetValue(key, out asset))
             {
-                asset = Resources.MakeAsset(name, Path.GetExtension(entry.Name), ReadEntry(entry), type);
+                foreach (ZipArchiveEntry entry in named)
+                {
+                    asset = Resources.MakeAsset(name, Path.GetExtension(entry.Name), ReadEntry(entry), type);
+                    if (!ReferenceEquals(asset, null))
+                    {
+                        break;
+                    }
+                }
                 loaded[key] = asset;
             }
             return asset;

@@ -124,6 +124,14 @@ namespace UnityEngine
             get { return instances; }
             set { instances = Array.ConvertAll(value, m => ReferenceEquals(m, null) ? null : new Material(m)); }
         }
+
+        // A copy's renderer gets instances of its own.
+        internal override Object Clone()
+        {
+            Renderer copy = (Renderer)base.Clone();
+            copy.materials = instances;
+            return copy;
+        }
     }
 
     public class MeshRenderer : Renderer
