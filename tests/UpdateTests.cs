@@ -11,20 +11,25 @@ public class UpdateTests : IDisposable
 {
     private Dictionary<string, byte[]> files = GameData.Files("v1");
     private string serverDir;
+    private string panelPatch;
     private UpdateServer server;
 
     // The client runs the small game from its APK; the server holds it with changes: a patched
-    // panel bundle, new Lua scripts and clientFiles.xml, a new bundle, the scene bundle gone.
+    // panel bundle, panel2 with a patch from another version only, new Lua scripts and
+    // clientFiles.xml, a new bundle, the scene bundle gone.
     public UpdateTests()
     {
         TestEnv.Start(false, GameData.Apk("update.apk", files));
         TestEnv.Run(AssetBundleManager.Init());
 
+        panelPatch = "UI/panel.unz." + SimpleMD5.md5(files["UI/panel.unz"]) + ".patch";
         string root = TestEnv.Dir("server");
         serverDir = root + "/game/android/";
         Dictionary<string, byte[]> served = new Dictionary<string, byte[]>(files);
         served.Remove("Scenes/town.unz");
         served["UI/panel.unz"] = TestEnv.Zip(new Dictionary<string, byte[]> { { "panel.prefab", new byte[0] }, { "extra.txt", TestEnv.Text("new") } });
+        served["UI/panel2.unz"] = TestEnv.Bundle("panel2.prefab", "extra.txt");
+        served["UI/panel2.unz." + SimpleMD5.md5(new byte[0]) + ".patch"] = new byte[0];
         served["UI/fresh.unz"] = TestEnv.Bundle("fresh.prefab");
         served["UI/remote.unz"] = LZMA.Compress(TestEnv.Bundle("remote.prefab"));
         served["Lua/luascripts.dat"] = LZMA.Compress(GameData.Package("main.lua", "print('v2')"));
@@ -36,7 +41,7 @@ public class UpdateTests : IDisposable
             File.WriteAllBytes(serverDir + file.Key, file.Value);
         }
         File.WriteAllBytes(root + "/old-panel", files["UI/panel.unz"]);
-        Process.Start("bsdiff", new[] { root + "/old-panel", serverDir + "UI/panel.unz", serverDir + "UI/panel.unz.patch" }).WaitForExit();
+        Process.Start("bsdiff", new[] { root + "/old-panel", serverDir + "UI/panel.unz", serverDir + panelPatch }).WaitForExit();
 
         TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -68,15 +73,17 @@ public class UpdateTests : IDisposable
         string output = Check();
         Assert.Equal(1, AssetBundleUpdator.updateStatus);
         Assert.Contains("Simple version compare failed", output);
-        // patch panel, update Lua scripts, clientFiles.xml, fresh and remote, delete the scene.
-        Assert.Equal(6, AssetBundleUpdator.getUpdateCount());
-        long total = ServedSize("UI/panel.unz.patch") + ServedSize("Lua/luascripts.dat") + ServedSize("clientFiles.xml") + ServedSize("UI/fresh.unz") + ServedSize("UI/remote.unz");
+        // patch panel, update panel2, Lua scripts, clientFiles.xml, fresh and remote, delete the scene.
+        Assert.Equal(7, AssetBundleUpdator.getUpdateCount());
+        long total = ServedSize(panelPatch) + ServedSize("UI/panel2.unz") + ServedSize("Lua/luascripts.dat") + ServedSize("clientFiles.xml") + ServedSize("UI/fresh.unz") + ServedSize("UI/remote.unz");
         Assert.Equal(total, AssetBundleUpdator.getUpdateTotalSize());
     }
 
     [Fact]
-    public void CheckUpdateFailsWithServerDown()
+    public void CheckUpdateFailsForUnknownProjectAndWithServerDown()
     {
+        TestEnv.Run(AssetBundleUpdator.CheckUpdate(GameConfig.UpdateURL, "nosuch", "android"));
+        Assert.Equal(-2, AssetBundleUpdator.updateStatus);
         server.Stop();
         Check();
         Assert.Equal(-2, AssetBundleUpdator.updateStatus);
@@ -89,9 +96,9 @@ public class UpdateTests : IDisposable
         string output = Capture.Console(() => Assert.True(TestEnv.Run(AssetBundleUpdator.DoDownload())));
         Assert.Equal(1, AssetBundleUpdator.updateStatus);
         Assert.Contains("delete Scenes/town.unz ok", output);
-        Assert.Contains("game/android/UI/panel.unz.patch", output);
+        Assert.Contains("game/android/" + panelPatch, output);
         Assert.Equal(AssetBundleUpdator.getUpdateTotalSize(), AssetBundleUpdator.getUpdateFinishSize());
-        Assert.Equal(5, AssetBundleUpdator.getPendingChanges());
+        Assert.Equal(6, AssetBundleUpdator.getPendingChanges());
         Assert.True(File.Exists(TestEnv.Cache + "/pending_changes"));
 
         TestEnv.Run(AssetFileManager.LoadVersions());
@@ -153,6 +160,8 @@ public class UpdateTests : IDisposable
         Frames.Step(12, 1f);
         TestEnv.Run(AssetFileManager.LoadVersions());
         Assert.Equal(SimpleMD5.md5(raw), AssetFileManager.versionsTable["UI/remote.unz"]);
+        Check();
+        Assert.Equal(6, AssetBundleUpdator.getUpdateCount());
     }
 
     [Fact]

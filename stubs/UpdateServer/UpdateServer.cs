@@ -66,7 +66,8 @@ public class UpdateServer
         catch (Exception e)
         {
             Console.WriteLine("update server: " + e.Message);
-            context.Response.Abort();
+            context.Response.StatusCode = 500;
+            context.Response.Close();
         }
     }
 
@@ -110,8 +111,8 @@ public class UpdateServer
         return newest.ToString();
     }
 
-    // A changed file is patched when the client has it and a .patch exists, else updated; a client
-    // file the server lacks is deleted.
+    // A changed file is patched when a patch from the client's md5 exists (<path>.<old md5>.patch),
+    // else updated; a client file the server lacks is deleted.
     private byte[] Compare(string dir, byte[] request)
     {
         MyBinaryReader ins = new MyBinaryReader(new MemoryStream(request));
@@ -133,15 +134,15 @@ public class UpdateServer
             {
                 continue;
             }
-            string md5 = SimpleMD5.md5(File.ReadAllBytes(file));
+            string md5 = Hash(name, File.ReadAllBytes(file));
             string clientMd5 = client[name] as string;
             client.Remove(name);
             if (md5 == clientMd5)
             {
                 continue;
             }
-            bool patch = clientMd5 != null && File.Exists(file + ".patch");
-            string url = patch ? name + ".patch" : name;
+            bool patch = clientMd5 != null && File.Exists(file + "." + clientMd5 + ".patch");
+            string url = patch ? name + "." + clientMd5 + ".patch" : name;
             opWriter.WriteUTF(patch ? "patch" : "update");
             opWriter.WriteUTF(name);
             opWriter.WriteUTF(md5);
@@ -167,5 +168,12 @@ public class UpdateServer
         writer.Write(ops.ToArray());
         writer.Flush();
         return LZMA.Compress(answer.ToArray());
+    }
+
+    // The md5 the client records: a PIPLZ .unz is kept decoded, so it is hashed decoded.
+    private static string Hash(string name, byte[] data)
+    {
+        byte[] decoded = name.EndsWith(".unz") ? LZMA.Decompress(data) : null;
+        return SimpleMD5.md5(decoded ?? data);
     }
 }
