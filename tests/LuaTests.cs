@@ -88,8 +88,10 @@ public class LuaTests
             sp.onFinished = function() print('arrived', SpringPosition.current.target.y, SpringPosition.current == sp) end
             local _, newErr = pcall(SpringPosition.New)
             local _, fieldErr = pcall(function() return SpringPosition.target end)
+            local _, numberErr = pcall(SpringPosition.Begin, go, 5, 1)
+            local _, countErr = pcall(SpringPosition.Begin, go)
             local _, beginErr = pcall(SpringPosition.Begin, nil, {x = 0, y = 0, z = 0}, 1)
-            return go, same, sp.strength, sp.target.y, sp.ignoreTimeScale, sp.onFinished ~= nil, newErr, fieldErr, beginErr");
+            return go, same, sp.strength, sp.target.y, sp.ignoreTimeScale, sp.onFinished ~= nil, newErr, fieldErr, beginErr, numberErr, countErr");
         GameObject go = (GameObject)r[0];
         Assert.Equal(true, r[1]);
         Assert.Equal(6.0, r[2]);
@@ -99,6 +101,8 @@ public class LuaTests
         Assert.Contains("SpringPosition class does not have a constructor function", (string)r[6]);
         Assert.Contains("unknown member name target", (string)r[7]);
         Assert.Contains("NullReferenceException", (string)r[8]);
+        Assert.Equal("invalid arguments to method", r[9]);
+        Assert.Equal("no overload for method takes 1 arguments, expected 3", r[10]);
 
         Time.timeScale = 0f;
         string output = Capture.Console(() => Assert.True(Frames.Until(() => go.transform.localPosition.y == 10f, 200)));

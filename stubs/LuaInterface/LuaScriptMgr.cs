@@ -215,10 +215,22 @@ namespace LuaInterface
             }
             if (lua.Type(1) == LuaType.Table)
             {
-                lua.RawSet(1);
+                // Lua's rawset in a protected call: a nil key is an error.
+                lua.GetGlobal("rawset");
+                lua.Rotate(1, 1);
+                ProtectedCall(lua, 3, 0);
                 return 0;
             }
             return LuaDLL.luaL_error(L, "field or property " + key + " does not exist");
+        }
+
+        // Calls the function below its arguments; its error goes on as luaL_error's, not as a Lua error.
+        private static void ProtectedCall(Lua lua, int argCount, int resultCount)
+        {
+            if (lua.PCall(argCount, resultCount, 0) != LuaStatus.OK)
+            {
+                LuaDLL.luaL_error(lua.Handle, lua.ToString(-1, false));
+            }
         }
 
         // Straight to Lua's C API: this also runs while a state is closed by its finalizer, when
@@ -248,9 +260,14 @@ namespace LuaInterface
         {
             Lua lua = Lua.FromIntPtr(L);
             string line = "";
-            for (int i = 1; i <= lua.GetTop(); i++)
+            for (int i = 1, top = lua.GetTop(); i <= top; i++)
             {
-                line += (i > 1 ? "\t" : "") + lua.ToString(i, true);
+                // Lua's tostring in a protected call: an error of a __tostring becomes print's own.
+                lua.GetGlobal("tostring");
+                lua.PushCopy(i);
+                ProtectedCall(lua, 1, 1);
+                line += (i > 1 ? "\t" : "") + lua.ToString(-1, false);
+                lua.Pop(1);
             }
             Debug.Log(line);
             return 0;
@@ -458,14 +475,21 @@ namespace LuaInterface
             return Lua.FromIntPtr(L).ToNumber(index);
         }
 
+        // A table's raw x, y and z; anything but a table is an error.
         public static Vector3 GetVector3(IntPtr L, int index)
         {
             Lua lua = Lua.FromIntPtr(L);
+            if (lua.Type(index) != LuaType.Table)
+            {
+                LuaDLL.luaL_error(L, "invalid arguments to method");
+            }
+            index = lua.AbsIndex(index);
             float[] xyz = new float[3];
             string[] names = { "x", "y", "z" };
             for (int i = 0; i < 3; i++)
             {
-                lua.GetField(index, names[i]);
+                lua.PushString(names[i]);
+                lua.RawGet(index);
                 xyz[i] = (float)lua.ToNumber(-1);
                 lua.Pop(1);
             }
