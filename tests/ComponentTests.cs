@@ -37,6 +37,12 @@ public class ComponentTests
         Frames.Step(30, 0.1f);
         Assert.Single(calls);
         Assert.InRange(calls[0], 2.9f, 3.4f);
+
+        // No name: the current state plays on from mid-play.
+        animator.Play("idle", 0, 0.5f);
+        ex.PlayAnimation(animator, "", 1, go => calls.Add(Time.time));
+        Frames.Step(12, 0.1f);
+        Assert.Equal(2, calls.Count);
     }
 
     [Fact]

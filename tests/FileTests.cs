@@ -42,6 +42,15 @@ public class FileTests
         Assert.Equal("m1", AssetFileManager.versionsTable["a.txt"]);
         Assert.False(AssetFileManager.versionsTable.ContainsKey("store_update_time"));
         Assert.Equal("12345", AssetFileManager.storeUpdateTime);
+
+        // Off the APK, built-in files are plain files.
+        string ios = TestEnv.Dir("ios");
+        Directory.CreateDirectory(ios + "/Raw");
+        File.WriteAllText(ios + "/Raw/c.txt", "built-in c");
+        UnityEngine.Application.platform = UnityEngine.RuntimePlatform.IPhonePlayer;
+        UnityEngine.Application.dataPath = ios;
+        AssetFileManager.InitPathInfo();
+        Assert.Equal("built-in c", System.Text.Encoding.UTF8.GetString(AssetFileManager.LoadFileSync("c.txt")));
     }
 
     [Fact]

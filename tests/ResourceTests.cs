@@ -49,6 +49,9 @@ public class ResourceTests
         TestEnv.Start(false, apk);
         string luaPath = AssetBundleManager.GetLuaPath();
         Write(luaPath + "old.lua", "stale");
+        // Before the versions are read, a bundle load fails without throwing.
+        AssetFileManager.versionsTable = null;
+        Assert.DoesNotContain("Exception", Capture.Console(() => TestEnv.Run(AssetBundleManager.LoadAssetBundle("UI/panel"))));
 
         string output = Capture.Console(() => TestEnv.Run(AssetBundleManager.Init()));
         Assert.True(AssetBundleManager.ready);
@@ -72,16 +75,20 @@ public class ResourceTests
     }
 
     [Fact]
-    public void DeviceModeStartUpStopsWithoutReadyOnBrokenClientFiles()
+    public void DeviceModeStartUpStopsWithoutReadyOnBrokenClientFilesOrLuaScripts()
     {
-        Dictionary<string, byte[]> files = GameData.Files("v1");
-        byte[] broken = new byte[files["clientFiles.xml"].Length / 2];
-        System.Array.Copy(files["clientFiles.xml"], broken, broken.Length);
-        files["clientFiles.xml"] = broken;
-        TestEnv.Start(false, GameData.Apk("broken.apk", files));
-        TestEnv.Run(AssetBundleManager.Init());
-        Assert.False(AssetBundleManager.ready);
-        Assert.True(AssetBundleManager.loadError);
+        foreach (string name in new[] { "clientFiles.xml", "Lua/luascripts.dat" })
+        {
+            Dictionary<string, byte[]> files = GameData.Files("v1");
+            byte[] broken = new byte[files[name].Length / 2];
+            System.Array.Copy(files[name], broken, broken.Length);
+            files[name] = broken;
+            TestEnv.Start(false, GameData.Apk("broken.apk", files));
+            TestEnv.Run(AssetBundleManager.Init());
+            Assert.False(AssetBundleManager.ready);
+            Assert.True(AssetBundleManager.loadError);
+            Assert.False(File.Exists(TestEnv.Cache + "/luaversion"));
+        }
     }
 
     [Fact]

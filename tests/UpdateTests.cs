@@ -93,8 +93,14 @@ public class UpdateTests : IDisposable
     public void DownloadFetchesFilesAppliesDeletesAndStoresVersions()
     {
         Check();
-        string output = Capture.Console(() => Assert.True(TestEnv.Run(AssetBundleUpdator.DoDownload())));
-        Assert.Equal(1, AssetBundleUpdator.updateStatus);
+        string output = Capture.Console(() =>
+        {
+            GameMain.Instance.StartCoroutine(AssetBundleUpdator.DoDownload());
+            // The loop yields a frame while its downloads run.
+            Frames.Step(1, 0.01f);
+            Assert.Equal(0, AssetBundleUpdator.updateStatus);
+            Assert.True(Frames.Until(() => AssetBundleUpdator.updateStatus == 1, 20000, 0.01f));
+        });
         Assert.Contains("delete Scenes/town.unz ok", output);
         Assert.Contains("game/android/" + panelPatch, output);
         Assert.Equal(AssetBundleUpdator.getUpdateTotalSize(), AssetBundleUpdator.getUpdateFinishSize());

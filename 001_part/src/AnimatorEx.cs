@@ -97,10 +97,9 @@ public class AnimatorEx : MonoBehaviour
         onAnimateEnd = fun;
         count = num;
         name = sName;
-        animator.speed = 0;
+        animator.speed = 1;
         if (sName.Length > 0)
         {
-            animator.speed = 1;
             animator.Play(sName, 0, 0);
         }
         animator.Update(0);

@@ -100,6 +100,10 @@ public class AssetBundleManager
             }
 
             yield return GameMain.Instance.StartCoroutine(AssetBundleManager.ExtractLuaScripts());
+            if (AssetBundleManager.loadError)
+            {
+                yield break;
+            }
 
             // Bundles in keepBundles are loaded once without a reference. gc always skips them
             // while they wait in the queue.
@@ -308,8 +312,8 @@ public class AssetBundleManager
 
     /// <summary>
     /// Extracts only when the stored luaversion is missing or differs from the version listed for
-    /// luascripts.dat. The marker is written after extraction, so an interrupted run extracts again
-    /// next time.
+    /// luascripts.dat. The marker is written after a successful extraction, so an interrupted or
+    /// failed run extracts again next time.
     /// </summary>
     protected static IEnumerator ExtractLuaScripts()
     {
@@ -329,6 +333,10 @@ public class AssetBundleManager
         if (needUnzip)
         {
             yield return GameMain.Instance.StartCoroutine(AssetBundleManager.ExtractLuaScriptsImpl());
+            if (AssetBundleManager.loadError)
+            {
+                yield break;
+            }
             luaVersionData = Encoding.ASCII.GetBytes(pkgVersion);
             File.WriteAllBytes(AssetFileManager.downloadPath + "luaversion", luaVersionData);
         }
@@ -542,6 +550,7 @@ public class AssetBundleManager
         {
             ab = loadedAssetBundles[bundleName] as AssetBundle;
             loadedAssetBundles.Remove(bundleName);
+            loadedAssetBundleRefs.Remove(bundleName);
         }
         if (ab != null)
         {
@@ -808,9 +817,13 @@ public class AssetBundleManager
         {
             bundleName = fileMap["dp_" + name] as string;
         }
+        if (bundleName == null)
+        {
+            Debug.LogError("Not found " + name);
+            yield break;
+        }
 
-        // preloadedGameObjects is keyed by bundle name, so a name that does not resolve to a
-        // bundle makes this lookup throw.
+        // preloadedGameObjects is keyed by bundle name.
         if (AssetBundleManager.preloadedGameObjects.ContainsKey(bundleName))
         {
             result[0] = AssetBundleManager.preloadedGameObjects[bundleName] as Object;
@@ -987,6 +1000,11 @@ public class AssetBundleManager
         {
             yield return null;
         }
+        // Another request for the same object may have started while this one waited.
+        if (preloadingGameObjects.ContainsKey(bundleName) || preloadedGameObjects.ContainsKey(bundleName))
+        {
+            yield break;
+        }
 
         preloadingGameObjects[bundleName] = name;
         Object[] result = new Object[1];
@@ -1045,7 +1063,7 @@ public class AssetBundleManager
         {
             bundleName = fileMap["dp_" + name] as string;
         }
-        return useTextureCacheBundles.ContainsKey(bundleName) || useFontCacheBundles.ContainsKey(bundleName) || useBmFontCacheBundles.ContainsKey(bundleName);
+        return bundleName != null && (useTextureCacheBundles.ContainsKey(bundleName) || useFontCacheBundles.ContainsKey(bundleName) || useBmFontCacheBundles.ContainsKey(bundleName));
     }
 
     public static void LoadCachedTexture(GameObject obj, string name)

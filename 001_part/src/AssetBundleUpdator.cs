@@ -348,6 +348,7 @@ public class AssetBundleUpdator
                 else
                 {
                     i--;
+                    yield return null;
                 }
             }
             else

@@ -33,7 +33,7 @@ public class AssetFileManager
         {
             return downloadFile;
         }
-        if (!downloadFile.Contains("://"))
+        if (!downloadFile.Contains("://") && builtinPath.Contains("!/"))
         {
             return "jar:file://" + builtinPath + name;
         }
@@ -78,6 +78,7 @@ public class AssetFileManager
                 req.data = LZMA.Decompress(req.data);
             }
         }
+        loader.Dispose();
     }
 
     public static byte[] LoadFileSync(string name)
@@ -189,7 +190,7 @@ public class AssetFileManager
         {
             bundleFile = name + ".dat";
             isZip = true;
-            if (!versionsTable.ContainsKey(bundleFile))
+            if (versionsTable == null || !versionsTable.ContainsKey(bundleFile))
             {
                 object[] outTmp = new object[1];
                 yield return GameMain.Instance.StartCoroutine(AssetBundleUpdator.DownloadRemoteAssetBundle(name + ".unz", outTmp));

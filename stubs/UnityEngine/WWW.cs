@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    public class WWW
+    public class WWW : IDisposable
     {
         private static HttpClient client = new HttpClient();
         private Task task;
@@ -41,6 +41,12 @@ namespace UnityEngine
         public static string EscapeURL(string s)
         {
             return Uri.EscapeDataString(s);
+        }
+
+        // Releases the downloaded buffer.
+        public void Dispose()
+        {
+            bytes = null;
         }
 
         private void Fetch(byte[] postData)
