@@ -21,9 +21,9 @@ public class ShaderTime : MonoBehaviour
 			mt = GetComponent<Renderer>().material;
 			speedY = mt.GetFloat("_SpeedY");
 			// A zero speed is read as 1 so mod never divides by zero.
-			speedY = ((!(speedY == 0f)) ? speedY : 1f);
+			speedY = (speedY != 0f) ? speedY : 1f;
 			speedX = mt.GetFloat("_SpeedX");
-			speedX = ((!(speedX == 0f)) ? speedX : 1f);
+			speedX = (speedX != 0f) ? speedX : 1f;
 			mTexTiling = mt.GetTextureScale("_MainTex");
 			// Example: speeds 1 and 0.5, tiling 2x1, factor 0.05 give mod = 4 / 0.05 = 80.
 			mod = 1f / speedX / speedY * mTexTiling.x * mTexTiling.y;
@@ -33,12 +33,12 @@ public class ShaderTime : MonoBehaviour
 
 	private void Update()
 	{
-		if ((bool)mt)
+		if (mt)
 		{
 			speedY = mt.GetFloat("_SpeedY");
-			speedY = ((!(speedY == 0f)) ? speedY : 1f);
+			speedY = (speedY != 0f) ? speedY : 1f;
 			speedX = mt.GetFloat("_SpeedX");
-			speedX = ((!(speedX == 0f)) ? speedX : 1f);
+			speedX = (speedX != 0f) ? speedX : 1f;
 			mTexTiling = mt.GetTextureScale("_MainTex");
 			mod = 1f / speedX / speedY * mTexTiling.x * mTexTiling.y;
 			mod /= factor;
