@@ -32,8 +32,8 @@ public class FastRealtimeShadow : MonoBehaviour
 	/// </summary>
 	public void refreshRenderers()
 	{
-		SkinnedMeshRenderer[] skinnedRenderers = base.gameObject.GetComponentsInChildren<SkinnedMeshRenderer>();
-		MeshRenderer[] meshRenderers = base.gameObject.GetComponentsInChildren<MeshRenderer>();
+		SkinnedMeshRenderer[] skinnedRenderers = gameObject.GetComponentsInChildren<SkinnedMeshRenderer>();
+		MeshRenderer[] meshRenderers = gameObject.GetComponentsInChildren<MeshRenderer>();
 		transArr = new Transform[skinnedRenderers.Length + meshRenderers.Length];
 		int transIndex = 0;
 		foreach (SkinnedMeshRenderer skinnedMeshRenderer in skinnedRenderers)
@@ -82,7 +82,7 @@ public class FastRealtimeShadow : MonoBehaviour
 			{
 				if (mats[i] == null)
 				{
-					Debug.LogError("！！！！！！！！！！！！！！！！！！！！！！！！！！！！！！材质为空：" + base.name);
+					Debug.LogError("！！！！！！！！！！！！！！！！！！！！！！！！！！！！！！材质为空：" + name);
 					continue;
 				}
 				mats[i].SetInt("_enable_shadow", 1);
@@ -95,7 +95,7 @@ public class FastRealtimeShadow : MonoBehaviour
 					}
 					else
 					{
-						Debug.LogError("！！！！！！！！！！！！！！！！！！！！！！！！！！！！！！没有_objpos_y属性：" + base.name);
+						Debug.LogError("！！！！！！！！！！！！！！！！！！！！！！！！！！！！！！没有_objpos_y属性：" + name);
 					}
 				}
 			}
