@@ -8,32 +8,29 @@ using LuaInterface;
 /// </summary>
 public class SpringPositionWrap
 {
-	public SpringPositionWrap()
-	{
-	}
 	private static Type classType = typeof(SpringPosition);
 	public static void Register(System.IntPtr L)
 	{
 		// "__eq" is bound to Lua_Eq so that Lua's == compares the wrapped Unity objects instead of
 		// userdata identity.
 		LuaMethod[] regs = new LuaMethod[]{
-			new LuaMethod("Begin", new LuaCSFunction(Begin)),
-			new LuaMethod("New", new LuaCSFunction(_CreateSpringPosition)),
-			new LuaMethod("GetClassType", new LuaCSFunction(GetClassType)),
-			new LuaMethod("__eq", new LuaCSFunction(Lua_Eq))
+			new LuaMethod("Begin", Begin),
+			new LuaMethod("New", _CreateSpringPosition),
+			new LuaMethod("GetClassType", GetClassType),
+			new LuaMethod("__eq", Lua_Eq)
 		};
 
 		// Each field pairs a getter with a setter; current is static on SpringPosition, and the
 		// others are per-instance.
 		LuaField[] fields = new LuaField[]{
-			new LuaField("current", new LuaCSFunction(get_current), new LuaCSFunction(set_current)),
-			new LuaField("target", new LuaCSFunction(get_target), new LuaCSFunction(set_target)),
-			new LuaField("strength", new LuaCSFunction(get_strength), new LuaCSFunction(set_strength)),
-			new LuaField("worldSpace", new LuaCSFunction(get_worldSpace), new LuaCSFunction(set_worldSpace)),
-			new LuaField("ignoreTimeScale", new LuaCSFunction(get_ignoreTimeScale), new LuaCSFunction(set_ignoreTimeScale)),
-			new LuaField("updateScrollView", new LuaCSFunction(get_updateScrollView), new LuaCSFunction(set_updateScrollView)),
-			new LuaField("onFinished", new LuaCSFunction(get_onFinished), new LuaCSFunction(set_onFinished)),
-			new LuaField("callWhenFinished", new LuaCSFunction(get_callWhenFinished), new LuaCSFunction(set_callWhenFinished)),
+			new LuaField("current", get_current, set_current),
+			new LuaField("target", get_target, set_target),
+			new LuaField("strength", get_strength, set_strength),
+			new LuaField("worldSpace", get_worldSpace, set_worldSpace),
+			new LuaField("ignoreTimeScale", get_ignoreTimeScale, set_ignoreTimeScale),
+			new LuaField("updateScrollView", get_updateScrollView, set_updateScrollView),
+			new LuaField("onFinished", get_onFinished, set_onFinished),
+			new LuaField("callWhenFinished", get_callWhenFinished, set_callWhenFinished),
 		};
 
 		// The last argument names MonoBehaviour as the base type, so Lua lookups that miss these
