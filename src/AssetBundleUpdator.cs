@@ -168,7 +168,7 @@ public class AssetBundleUpdator
             updateStatus = -2;
             yield break;
         }
-        string retTxt = (string)glutreq.text;
+        string retTxt = glutreq.text;
         int pos = retTxt.IndexOf('\n');
         downloadURL = retTxt.Substring(0,pos);
         serverUpdateTime = retTxt.Substring(pos+1);
